@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ToolBox;
 
 namespace PassingVessel
 {
@@ -340,7 +339,7 @@ namespace PassingVessel
             // ssTime keeps its default of 0, so they start at the simulation start.
             DateTime dataStartTime = PFOptions.simulationTime.startDateTime.AddSeconds(PFOptions.computationalSettings.ssTime);
 
-            ToolBox.ToolBox toolbox = new ToolBox.ToolBox();
+            ToolBox toolbox = new ToolBox();
 
             GrdFile GRD = new GrdFile();
 
@@ -566,9 +565,10 @@ namespace PassingVessel
             {
                 alphaShip[i] = Math.Atan2(xy[i + 1, 1] - xy[i, 1], xy[i + 1, 0] - xy[i, 0]);
             }
+            alphaShip[timesteps - 1] = alphaShip[timesteps - 2];
             // The heading series is smoothed iteratively. Each pass finds the first step whose
-            // second difference exceeds max_dalpha, pulls it toward the average of its neighbours,
-            // and restarts the scan, until no step exceeds the limit.
+            // second difference exceeds max_dalpha, sets it so that the second difference is
+            // max_dalpha with the same sign, and restarts the scan, until no step exceeds the limit.
             if (PFOptions.vesselTrajectoryData.smooth == 1)
             {
                 bool done = false;
@@ -585,7 +585,7 @@ namespace PassingVessel
                         double der2 = alphaShip[i + 1] - 2.0 * alphaShip[i] + alphaShip[i - 1];
                         if (Math.Abs(der2) > maxPlus)
                         {
-                            alphaShip[i] = (alphaShip[i + 1] + alphaShip[i - 1] - maxAlpha) / 2.0;
+                            alphaShip[i] = (alphaShip[i + 1] + alphaShip[i - 1] - Math.Sign(der2) * maxAlpha) / 2.0;
                             done = false;
                             break;
                         }
@@ -593,7 +593,6 @@ namespace PassingVessel
                 }
                 while (!done);
             }
-            alphaShip[timesteps - 1] = alphaShip[timesteps - 2];
 
             // The calendar axes written below assume equal spacing, so the spacing of the whole
             // track is taken from its first two samples.
@@ -603,22 +602,22 @@ namespace PassingVessel
                 Console.WriteLine("Writing Vessel Orientation");
                 string vesselOrientation = PFOptions.output.vesselOrientation;
                 DfsFactory factory = new DfsFactory();
-                DfsBuilder builder = DfsBuilder.Create("Ship Orientation", "dfs0 Ship Orientation Timeseries", 5);
-                builder.SetDataType(1);
-                builder.SetGeographicalProjection(factory.CreateProjectionUndefined());
-                builder.SetTemporalAxis(factory.CreateTemporalEqCalendarAxis(eumUnit.eumUsec, dataStartTime, 0, shipTimeStep));
-                builder.SetItemStatisticsType(StatType.LargeStat);
+                DfsBuilder orientationBuilder = DfsBuilder.Create("Ship Orientation", "dfs0 Ship Orientation Timeseries", 5);
+                orientationBuilder.SetDataType(1);
+                orientationBuilder.SetGeographicalProjection(factory.CreateProjectionUndefined());
+                orientationBuilder.SetTemporalAxis(factory.CreateTemporalEqCalendarAxis(eumUnit.eumUsec, dataStartTime, 0, shipTimeStep));
+                orientationBuilder.SetItemStatisticsType(StatType.LargeStat);
 
-                DfsDynamicItemBuilder timeseries = builder.CreateDynamicItemBuilder();
+                DfsDynamicItemBuilder timeseries = orientationBuilder.CreateDynamicItemBuilder();
                 timeseries.Set("Vessel Orientation", eumQuantity.Create(eumItem.eumIFloating, eumUnit.eumUdegree), DfsSimpleType.Float);
                 timeseries.SetValueType(DataValueType.Instantaneous);
                 timeseries.SetAxis(factory.CreateAxisEqD0());
                 timeseries.SetReferenceCoordinates(1, 2, 3);
-                builder.AddDynamicItem(timeseries.GetDynamicItemInfo());
+                orientationBuilder.AddDynamicItem(timeseries.GetDynamicItemInfo());
 
                 // Create an empty dfs0 file
-                builder.CreateFile(vesselOrientation);
-                IDfsFile file = builder.GetFile();
+                orientationBuilder.CreateFile(vesselOrientation);
+                IDfsFile file = orientationBuilder.GetFile();
                 for (int i = 0; i < timesteps - 1; i++)
                 {
                     // The orientation file holds the change in heading between consecutive steps,

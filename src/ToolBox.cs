@@ -785,8 +785,7 @@ namespace PassingVessel
                 y2 = yv;
             }
 
-            // This is len+1 even when the polygon was already closed and x2 has only len entries.
-            Ntmp = len + 1;
+            Ntmp = x2.Length;
 
             //% Search for points on boundary, perform pt inside polygon test only if pt not on boundary
             tmpTest = Find(test);
@@ -1539,7 +1538,7 @@ namespace PassingVessel
             // Go through the test points
             for (int k= 0; k<tList.Length; k++)
             {
-                if (!Double.IsNaN(tList[k]))
+                if (tList[k] >= 0)
                 {
                     // Save the values 
                     coordsC[counter, 0] = xi[k];
@@ -1648,7 +1647,7 @@ namespace PassingVessel
             // Save values
             for (int k = 0; k < m; k++)
             {
-                ti[k] = Convert.ToInt32(tq[k]);
+                ti[k] = Double.IsNaN(tq[k]) ? -1 : Convert.ToInt32(tq[k]);
             }
 
             // return the found triangles
@@ -2044,9 +2043,9 @@ namespace PassingVessel
                     indify11[ii] = 1;
                 }
 
-                // This is the column-major linear index, floor(row) + floor(col-1)*rows, as in
-                // MATLAB's sub2ind with 1-based rows.
-                indp[ii] = (int)(Math.Floor(indify11[ii]) + Math.Floor(indify1[ii] - 1) * xLenRoA);
+                // This is the 0-based column-major linear index, (floor(row) - 1) + floor(col - 1) *
+                // rows, of the 1-based fractional row and column.
+                indp[ii] = (int)(Math.Floor(indify11[ii]) - 1 + Math.Floor(indify1[ii] - 1) * xLenRoA);
                 if (indify1[ii] == xLenCoA)
                 {
                     counterIndp1++;
@@ -2378,8 +2377,8 @@ namespace PassingVessel
                     }
                     else
                     {
-                        pforce[10] = pforce[10] + the[0, i] * (draft[1, i] * cx - draft[1, i] * cy) * (xbody[0] + x[0, i] * cx - x[1, i] * cy);
-                        pforce[11] = pforce[11] + the[0, i] * (draft[1, i] * cy - draft[1, i] * cx) * (xbody[1] + x[0, i] * cy - x[1, i] * cx);
+                        pforce[10] = pforce[10] + the[0, i] * (draft[0, i] * cx - draft[1, i] * cy) * (xbody[0] + x[0, i] * cx - x[1, i] * cy);
+                        pforce[11] = pforce[11] + the[0, i] * (draft[0, i] * cy + draft[1, i] * cx) * (xbody[1] + x[0, i] * cy + x[1, i] * cx);
                     }
 
                     // The centroid and the Gauss points are moved into world position only after
@@ -2883,8 +2882,8 @@ namespace PassingVessel
                     }
                     else
                     {
-                        pforce[10] = pforce[10] + the[0, i] * (draft[1, i] * cx - draft[1, i] * cy) * (xbody[0] + panel2.xctp[0] * cx - panel2.xctp[1] * cy);
-                        pforce[11] = pforce[11] + the[0, i] * (draft[1, i] * cy - draft[1, i] * cx) * (xbody[1] + panel2.xctp[0] * cy - panel2.xctp[1] * cx);
+                        pforce[10] = pforce[10] + the[0, i] * (draft[0, i] * cx - draft[1, i] * cy) * (xbody[0] + panel2.xctp[0] * cx - panel2.xctp[1] * cy);
+                        pforce[11] = pforce[11] + the[0, i] * (draft[0, i] * cy + draft[1, i] * cx) * (xbody[1] + panel2.xctp[0] * cy + panel2.xctp[1] * cx);
                     }
                 }
             }

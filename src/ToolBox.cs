@@ -1587,7 +1587,7 @@ namespace PassingVessel
         /// <param name="tri">Triangle indices</param>
         /// <param name="xi">Locations to triangulate x</param>
         /// <param name="yi">Locations to triangulate y</param>
-        /// <returns>Starting indexes 0 based</returns>
+        /// <returns>Starting indexes 0 based, -1 where a point lies in no triangle</returns>
         public int[] tSearch(double[] x, double[] y, int[,] tri, double[] xi, double[] yi)
         {
             int index0, index1, index2;
@@ -2087,14 +2087,14 @@ namespace PassingVessel
             for (ii=0; ii<counterIndp1; ii++)
             {
                 indify1[indOfI[ii]] = indify1[indOfI[ii]] + 1;
-                indp[indOfI[ii]] = indp[indOfI[ii]] - xLenCoA;
+                indp[indOfI[ii]] = indp[indOfI[ii]] - xLenRoA;
             }
 
             // Shift the points on the last row
             for (ii=0; ii<counterIndp2; ii++)
              {
                 indify11[indOfI2[ii]] = indify11[indOfI2[ii]] + 1;
-                indp[indOfI2[ii]] = indp[indOfI2[ii]] - xLenCoA;
+                indp[indOfI2[ii]] = indp[indOfI2[ii]] - 1;
             }
 
             // Nach Matlab: ndind = reshape(ndind,size(Z));
@@ -3631,7 +3631,7 @@ namespace PassingVessel
 
 
             int counter3;
-            for (counter3 = 0; counter3 < absPntsLen - 1; counter3++)
+            for (counter3 = 0; counter3 < absPntsLen; counter3++)
             {
                 // Warm-down starts one point before the first point inside warmdownLength of the
                 // end.
@@ -3645,14 +3645,15 @@ namespace PassingVessel
             double dGreatest = 0;
             int addl;
 
-            // new approach to create array with incremental values
+            // new approach to create array with incremental values, 0:ds:dCapital(end) or up to the
+            // start of the warm-down
             if (trackOptions.warmdownLength == 0)
             {
-                addl = dCapital.Length - 1;
+                addl = (int)Math.Floor(maxInCar / ds) + 1;
             }
             else
             {
-                addl = (int)Math.Ceiling(dCapital[dCapitalWarmStart] / ds);
+                addl = (int)Math.Floor(dCapital[dCapitalWarmStart] / ds) + 1;
             }
 
             int counter4;
@@ -3967,11 +3968,14 @@ namespace PassingVessel
                 if (intersekX > Q[0])
                 {
                     angle1 = (Math.PI) + angle1;
-                    if (intersekY < Q[1])
-                    {
-                        deltaangle = -deltaangle;
-                        omega = -omega;
-                    }
+                }
+
+                // The arc runs from P to Q: counter-clockwise when the track turns left (Q lies
+                // counter-clockwise of P about the centre), clockwise when it turns right.
+                if ((P[0] - intersekX) * (Q[1] - intersekY) - (P[1] - intersekY) * (Q[0] - intersekX) > 0)
+                {
+                    deltaangle = -deltaangle;
+                    omega = -omega;
                 }
 
                 angle2 = deltaangle;

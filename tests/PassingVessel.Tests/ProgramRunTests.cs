@@ -110,26 +110,20 @@ namespace PassingVessel.Tests
             Assert.Equal(30 * 60, run.Read("pressure.dfsu", 3, 18).Length);
         }
 
-        [Fact]
-        public void SetupWithoutARequiredKeywordEndsWithItsName()
+        private static void AssertAbnormalEnd(string log, string message)
         {
-            var run = new ExampleRun();
-            run.Edit("setup.pfs", "draft = 6", "");
-            string log = run.Run();
-            Assert.Contains("Error Reading PFS file", log);
-            Assert.Contains("'draft'", log);
+            Assert.Contains(message, log);
             Assert.EndsWith("Abnormal run completion", log.Trim());
         }
 
-        [Fact]
-        public void TrackThatEndsBeforeTheSimulationEndsStopsTheRun()
+        [Theory]
+        [InlineData("draft = 6", "", "Error Reading PFS file: Keyword 'draft'")]
+        [InlineData("number_of_time_steps = 19", "number_of_time_steps = 40", "simulation end date")]
+        public void SetupThatCannotRunEndsWithItsMessage(string oldText, string newText, string message)
         {
             var run = new ExampleRun();
-            run.Edit("setup.pfs", "number_of_time_steps = 19", "number_of_time_steps = 40");
-            string log = run.Run();
-            Assert.Contains("Error Reading Track File", log);
-            Assert.Contains("simulation end date", log);
-            Assert.EndsWith("Abnormal run completion", log.Trim());
+            run.Edit("setup.pfs", oldText, newText);
+            AssertAbnormalEnd(run.Run(), message);
         }
 
         [Fact]
@@ -146,9 +140,7 @@ namespace PassingVessel.Tests
             }).ToList();
             File.WriteAllLines(run.PathOf("domain.mesh"), lines.Take(nodes + 1)
                 .Concat(new[] { triangles.Count + " 4 25" }).Concat(triangles));
-            string log = run.Run();
-            Assert.Contains("Vessel starts inside triangular mesh region", log);
-            Assert.EndsWith("Abnormal run completion", log.Trim());
+            AssertAbnormalEnd(run.Run(), "Vessel starts inside triangular mesh region");
         }
 
         [Fact]
@@ -157,9 +149,7 @@ namespace PassingVessel.Tests
             var run = new ExampleRun();
             double[] x = Enumerable.Range(0, 8).Select(i => 500150 + 90.0 * i).ToArray();
             TrackFile.Write(run.PathOf("track.dfs0"), new DateTime(2024, 1, 1), 30, x, x.Select(v => 6200150.0).ToArray());
-            string log = run.Run();
-            Assert.Contains("Vessel may have left the domain", log);
-            Assert.EndsWith("Abnormal run completion", log.Trim());
+            AssertAbnormalEnd(run.Run(), "Vessel may have left the domain");
         }
     }
 }

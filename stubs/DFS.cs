@@ -51,7 +51,6 @@ namespace DHI.Generic.MikeZero.DFS
 
     public interface IDfsItemData
     {
-        double Time { get; }
     }
 
     public interface IDfsItemData<T> : IDfsItemData
@@ -59,7 +58,7 @@ namespace DHI.Generic.MikeZero.DFS
         T[] Data { get; }
     }
 
-    public interface IDfsFile : IDisposable
+    public interface IDfsFile
     {
         IDfsFileInfo FileInfo { get; }
         IDfsItemData ReadItemTimeStep(int itemNumber, int timestepIndex);
@@ -93,7 +92,6 @@ namespace DHI.Generic.MikeZero.DFS
 
     internal class DfsItemData : IDfsItemData<double>
     {
-        public double Time { get; set; }
         public double[] Data { get; set; }
     }
 
@@ -282,7 +280,6 @@ namespace DHI.Generic.MikeZero.DFS
                     int item = int.Parse(parts[1], CultureInfo.InvariantCulture);
                     values[Tuple.Create(item, step)] = new DfsItemData
                     {
-                        Time = double.Parse(parts[2], CultureInfo.InvariantCulture),
                         Data = parts.Skip(3).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()
                     };
                     axis.NumberOfTimeSteps = Math.Max(axis.NumberOfTimeSteps, step + 1);
@@ -357,11 +354,6 @@ namespace DHI.Generic.MikeZero.DFS
             {
                 writer.Close();
             }
-        }
-
-        public void Dispose()
-        {
-            Close();
         }
 
         internal static string Number(double value)

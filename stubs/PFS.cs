@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text;
 
 namespace DHI.PFS
 {
@@ -23,7 +22,7 @@ namespace DHI.PFS
             foreach (string rawLine in File.ReadAllLines(path))
             {
                 lineNumber++;
-                string line = StripComment(rawLine).Trim();
+                string line = SplitOutsideQuotes(rawLine, "//")[0].Trim();
                 if (line.Length == 0)
                 {
                     continue;
@@ -57,9 +56,9 @@ namespace DHI.PFS
                         throw new FormatException("Line " + lineNumber + " of " + path + " is not a keyword line: " + line);
                     }
                     var keyword = new PFSKeyword(line.Substring(0, eq).Trim());
-                    foreach (string value in SplitValues(line.Substring(eq + 1)))
+                    foreach (string value in SplitOutsideQuotes(line.Substring(eq + 1), ","))
                     {
-                        keyword.Parameters.Add(new PFSParameter(keyword.Name, value, folder));
+                        keyword.Parameters.Add(new PFSParameter(keyword.Name, value.Trim(), folder));
                     }
                     open.Peek().Keywords.Add(keyword);
                 }
@@ -75,13 +74,16 @@ namespace DHI.PFS
             return PFSSection.Find(targets, name, index, "Target", path);
         }
 
-        // A comment starts at // outside a 'string' or a |file name|.
-        private static string StripComment(string line)
+        // Splits text at each separator that stands outside a 'string' or a |file name|, so that a
+        // comment starts at such a // and values are parted by such commas.
+        private static List<string> SplitOutsideQuotes(string text, string separator)
         {
+            var parts = new List<string>();
             char quote = '\0';
-            for (int i = 0; i < line.Length; i++)
+            int start = 0;
+            for (int i = 0; i < text.Length; i++)
             {
-                char c = line[i];
+                char c = text[i];
                 if (quote != '\0')
                 {
                     if (c == quote)
@@ -93,42 +95,15 @@ namespace DHI.PFS
                 {
                     quote = c;
                 }
-                else if (c == '/' && i + 1 < line.Length && line[i + 1] == '/')
+                else if (string.CompareOrdinal(text, i, separator, 0, separator.Length) == 0)
                 {
-                    return line.Substring(0, i);
+                    parts.Add(text.Substring(start, i - start));
+                    start = i + separator.Length;
+                    i = start - 1;
                 }
             }
-            return line;
-        }
-
-        private static List<string> SplitValues(string text)
-        {
-            var values = new List<string>();
-            var current = new StringBuilder();
-            char quote = '\0';
-            foreach (char c in text)
-            {
-                if (quote != '\0')
-                {
-                    if (c == quote)
-                    {
-                        quote = '\0';
-                    }
-                }
-                else if (c == '\'' || c == '|')
-                {
-                    quote = c;
-                }
-                else if (c == ',')
-                {
-                    values.Add(current.ToString().Trim());
-                    current.Clear();
-                    continue;
-                }
-                current.Append(c);
-            }
-            values.Add(current.ToString().Trim());
-            return values;
+            parts.Add(text.Substring(start));
+            return parts;
         }
     }
 

@@ -36,10 +36,11 @@ namespace PassingVessel.Tests
             Assert.Equal(80, toolbox.VesselDisplacement(Box(), 6, new[] { -1, -1 }, body), 9);
         }
 
-        private static void Plane(double[] x, double[] y, out double[,] X, out double[,] Y, out double[,] Z)
+        private void Plane(double[] x, double[] y, out double[,] X, out double[,] Y, out double[,] Z)
         {
-            X = new ToolBox().MeshGridCalc2D(x, y).X;
-            Y = new ToolBox().MeshGridCalc2D(x, y).Y;
+            MeshGrid2D grid = toolbox.MeshGridCalc2D(x, y);
+            X = grid.X;
+            Y = grid.Y;
             Z = new double[y.Length, x.Length];
             for (int j = 0; j < y.Length; j++)
             {

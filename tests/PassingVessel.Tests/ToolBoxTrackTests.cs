@@ -27,11 +27,18 @@ namespace PassingVessel.Tests
             return Math.Sqrt(Math.Pow(a[i, 0] - b[j, 0], 2) + Math.Pow(a[i, 1] - b[j, 1], 2));
         }
 
-        private TrackParameters Arc(double[,] corners, DialogResult answer, int pointsPerCorner)
+        /// <summary>Writes one "x y" line per point, as ReadXYData reads them.</summary>
+        private static string WritePoints(double[,] points)
         {
             string file = Path.GetTempFileName();
-            File.WriteAllLines(file, Enumerable.Range(0, corners.GetLength(0)).Select(i =>
-                corners[i, 0].ToString("R", CultureInfo.InvariantCulture) + " " + corners[i, 1].ToString("R", CultureInfo.InvariantCulture)));
+            File.WriteAllLines(file, Enumerable.Range(0, points.GetLength(0)).Select(i =>
+                points[i, 0].ToString("R", CultureInfo.InvariantCulture) + " " + points[i, 1].ToString("R", CultureInfo.InvariantCulture)));
+            return file;
+        }
+
+        private TrackParameters Arc(double[,] corners, DialogResult answer, int pointsPerCorner)
+        {
+            string file = WritePoints(corners);
             // calcCirlceArc asks "Smooth Corners?"; the timer answers the open message box.
             var timer = new Timer { Interval = 100 };
             timer.Tick += (sender, e) =>
@@ -107,8 +114,7 @@ namespace PassingVessel.Tests
 
         private TrackParameters Channel(double[,] centreLine, double warmup, double warmdown)
         {
-            string file = Path.GetTempFileName();
-            File.WriteAllLines(file, Enumerable.Range(0, centreLine.GetLength(0)).Select(i => centreLine[i, 0] + " " + centreLine[i, 1]));
+            string file = WritePoints(centreLine);
             return toolbox.calcChannelBoundaries(new TrackOptions
             {
                 centerLine = file, speed = 10, dt = 10, channelWidth = 200, warmupLength = warmup, warmdownLength = warmdown

@@ -1915,10 +1915,10 @@ namespace PassingVessel
                 indind[ind[ii]] = ii;
             }
 
-            // Matlab: ind2 = indind(xlen2+1:end)-(1:length(p));
+            // Matlab: ind2 = indind(xlen2+1:end)-(1:length(p)); here 0-based, the grid point left of p
             for (ii=0; ii < xiLen; ii++)
             {
-                ind2[ii] = indind[xLen2 + ii]-ii;
+                ind2[ii] = indind[xLen2 + ii]-ii-1;
             }
 
             // Matlab: iq(idx) = ind2;
@@ -1927,12 +1927,12 @@ namespace PassingVessel
                 indR[idx[ii]] = ind2[ii];
             }
 
-            // Clamp the indexes to the range 1 .. xlen-2
+            // Clamp the indexes to the range 0 .. xlen-2
             for (ii=0; ii<xiLen; ii++)
             {
-                // Clamped to 1..length-2 so that index+1 stays inside the axis. Points beyond the
+                // Clamped to 0..length-2 so that index+1 stays inside the axis. Points beyond the
                 // end therefore extrapolate from the last full cell.
-                indR[idx[ii]] = Math.Min(Math.Max(1, indR[idx[ii]]), xLen2 - 2);
+                indR[idx[ii]] = Math.Min(Math.Max(0, indR[idx[ii]]), xLen2 - 2);
             }
 
             // Fractional index of the x interpolation points
@@ -1979,10 +1979,10 @@ namespace PassingVessel
                 indind2[ind[ii]] = ii;
             }
 
-            // Matlab: ind2=indind(ylen2+1:end)-(1:length(q));
+            // Matlab: ind2=indind(ylen2+1:end)-(1:length(q)); here 0-based, the grid point below q
             for (ii = 0; ii < xiLen; ii++)
             {
-                ind3[ii] = (indind2[yLen2 + ii]) - (ii);
+                ind3[ii] = (indind2[yLen2 + ii]) - (ii) - 1;
             }
 
             // Matlab: iq(idx)=ind2;
@@ -1991,10 +1991,10 @@ namespace PassingVessel
                 indR2[idx[ii]] = ind3[ii];
             }
 
-            // Clamp the indexes to the range 1 .. ylen-2
+            // Clamp the indexes to the range 0 .. ylen-2
             for (ii = 0; ii < xiLen; ii++)
             {
-                indR2[idx[ii]] = Math.Min(Math.Max(1, indR2[idx[ii]]), yLen2 - 2);
+                indR2[idx[ii]] = Math.Min(Math.Max(0, indR2[idx[ii]]), yLen2 - 2);
 
             }
 
@@ -3717,8 +3717,8 @@ namespace PassingVessel
                 for (counter7=0; counter7<interpolationPointsLen; counter7++)
                 {
                     // The integer part of the fractional point number picks the segment, and the
-                    // remainder is the fraction along it.
-                    if(interpolBetweenPts[counter7] >= (counter6+1) & interpolBetweenPts[counter7] < (counter6 + 2))
+                    // remainder is the fraction along it. The end point belongs to the last segment.
+                    if(interpolBetweenPts[counter7] >= (counter6+1) & (interpolBetweenPts[counter7] < (counter6 + 2) | counter6 == absPntsLen - 2 & interpolBetweenPts[counter7] == counter6 + 2))
                     {
                         alpha = interpolBetweenPts[counter7] - (counter6 + 1);
                         centerX.Add(cX[counter6] + deltaXY[counter6, 0] * alpha);
@@ -4274,7 +4274,7 @@ namespace PassingVessel
             int xiLen = xi.Length;
 
             // Equal to or greater than test
-            while (xi[i] < x0[0])
+            while (i < xiLen && xi[i] < x0[0])
             {
                 yi[i] = y0[0];
                 i++;

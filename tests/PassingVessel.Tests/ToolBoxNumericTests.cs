@@ -55,14 +55,22 @@ namespace PassingVessel.Tests
         public void Interp2IsExactOnAPlaneUpToTheLastRowAndColumn()
         {
             double[,] X, Y, Z;
-            Plane(new double[] { 0, 1, 2, 3, 4, 5 }, new double[] { 0, 1, 2, 3 }, out X, out Y, out Z);
-            double[] xi = { 1.5, 0.25, 4.5, 2.5, 5, 1.5 };
-            double[] yi = { 1.5, 0.75, 2.5, 3, 1.5, 3 };
+            Plane(new double[] { -3, -1, 0.5, 2, 6 }, new double[] { 10, 12, 15, 16 }, out X, out Y, out Z);
+            double[] xi = { 0.1, -2.5, 4, -2, 6, 1 };
+            double[] yi = { 13.3, 11, 15.5, 10.5, 12, 16 };
             double[] zi = toolbox.interp2(X, Y, Z, xi, yi);
             for (int i = 0; i < xi.Length; i++)
             {
                 Assert.Equal(xi[i] + 10 * yi[i] + 3, zi[i], 9);
             }
+        }
+
+        [Fact]
+        public void Interpolate1DIsConstantBeyondBothEnds()
+        {
+            double[] x0 = { 0, 10 }, y0 = { 5, 7 };
+            Assert.Equal(new double[] { 5, 5 }, toolbox.interpolate1D(x0, y0, new double[] { -3, -1 }));
+            Assert.Equal(new double[] { 5, 6, 7 }, toolbox.interpolate1D(x0, y0, new double[] { -3, 5, 12 }));
         }
 
         [Fact]

@@ -125,17 +125,18 @@ namespace PassingVessel.Tests
         public void CentreLineTrackIsSampledEveryDsToItsEndWithinTheChannel()
         {
             const double ds = 10 * 10 * 0.514;
-            // 1000 + 800 + 407 = 2207 m of centre line.
-            TrackParameters track = Channel(Points(0, 0, 1000, 0, 1000, 800, 1407, 800), 0, 0);
+            // 1000 + 800 + 410.2 = 2210.2 m = 43 ds of centre line, so the last sample is its end.
+            TrackParameters track = Channel(Points(0, 0, 1000, 0, 1000, 800, 1410.2, 800), 0, 0);
 
-            Assert.Equal(43, track.center.GetLength(0));
+            Assert.Equal(44, track.center.GetLength(0));
             for (int i = 0; i * ds < 1000; i++)
             {
                 Assert.Equal(i * ds, track.center[i, 0], 6);
                 Assert.Equal(0, track.center[i, 1], 6);
             }
-            Assert.Equal(2207 - 42 * ds, 1407 - track.center[42, 0], 6);
-            Assert.Equal(800, track.center[42, 1], 6);
+            Assert.Equal(ds, 1410.2 - track.center[42, 0], 6);
+            Assert.Equal(1410.2, track.center[43, 0], 6);
+            Assert.Equal(800, track.center[43, 1], 6);
             Assert.Equal(10, track.shipTime[0]);
             for (int i = 0; i < 42; i++)
             {

@@ -17,9 +17,9 @@ using DHI.Generic.MikeZero.EUM;
 
 namespace DHI.Generic.MikeZero.DFS
 {
-    public enum StatType { NoStat, RegularStat, LargeStat }
+    public enum StatType { LargeStat }
 
-    public enum DataValueType { Instantaneous, Accumulated, StepAccumulated, MeanStepBackward, MeanStepForward }
+    public enum DataValueType { Instantaneous }
 
     public enum DfsSimpleType { Float, Double }
 

@@ -1006,7 +1006,7 @@ namespace PassingVessel
 
             for (int i = 0; i < tnNodeNumber; i++)
             {
-                nodeIDn[i] = (int)meshFile.Xn[i];
+                nodeIDn[i] = i + 1;
                 Zn[i] = (float)meshFile.Zn[i];
             }
 
@@ -1122,7 +1122,7 @@ namespace PassingVessel
             {
                 for (int j = 0; j < tnLen0; j++)
                 {
-                    if (indpClc[i] == meshFile.tn[j, 0] || indpClc[i] == meshFile.tn[j, 1] || indpClc[i] == meshFile.tn[j, 2] || indpClc[i] == meshFile.tn[j, 3])
+                    if (indpClc[i] + 1 == meshFile.tn[j, 0] || indpClc[i] + 1 == meshFile.tn[j, 1] || indpClc[i] + 1 == meshFile.tn[j, 2] || indpClc[i] + 1 == meshFile.tn[j, 3])
                     {
                         vGclc.Add(j);
                         if (vGclc.Count % 4 == 0)
@@ -1144,7 +1144,7 @@ namespace PassingVessel
             string runTime = "";
             for (int k = 0; k < vGclcLen; k++)
             {
-                int fullTemp = vGclcArr[k] + 1;
+                int fullTemp = vGclcArr[k];
                 try
                 {
                     for (int i = 0; i < 4; i++)
@@ -1159,6 +1159,7 @@ namespace PassingVessel
                 catch (System.IndexOutOfRangeException)
                 {
                     errMsg = "Vessel starts inside triangular mesh region. Vessel positions are only supported in quadrilateral mesh regions";
+                    meshDataFile.Close();
                     // This jumps past the run statistics, so only the error and the abnormal
                     // completion are logged.
                     goto writeCompletion;
@@ -1345,6 +1346,7 @@ namespace PassingVessel
                     if ((displacement + newDisplacement) / displacement > .15)
                     {
                         errMsg = "Interpolation Error at timestep " + (0) + ". Interpolated displacement = " + (-newDisplacement) + ". Vessel may have left the domain.";
+                        meshFileNewSS.Close();
                         goto foundError;
                     }
 
@@ -1361,6 +1363,7 @@ namespace PassingVessel
                 else
                 {
                     errMsg = "Vessel entered a triangular mesh region at timestep " + 0 + ". Vessel positions are only supported in quadrilateral mesh regions.";
+                    meshFileNewSS.Close();
                     goto foundError;
                 }
                 meshFileNewSS.Close();

@@ -635,6 +635,7 @@ namespace PassingVessel
             {
                 meshFile.error = 1; // geographical projection is not supported
                 meshFile.errorStr = "Geographic projections are not supported in mesh file";
+                inFile.Close();
                 return meshFile;
             }
 
@@ -1288,6 +1289,7 @@ namespace PassingVessel
 
                 xyShipTime.error = 1;
                 xyShipTime.errorStr = "simulation start date (" + simTime.startDateTime.ToShortDateString() + " " + simTime.startDateTime.ToLongTimeString() + ") is outside track date interval (" + tAxisExt.StartDateTime.ToShortDateString() + " " + tAxisExt.StartDateTime.ToLongTimeString() + ") to (" + tAxisExt.StartDateTime.AddSeconds((dt1 * (ts1 - 1))).ToShortDateString() + " " + tAxisExt.StartDateTime.AddSeconds((dt1 * (ts1 - 1))).ToLongTimeString() + ")";
+                file.Close();
                 return xyShipTime;
             }
 
@@ -1295,6 +1297,7 @@ namespace PassingVessel
             {
                 xyShipTime.error = 1;
                 xyShipTime.errorStr = "simulation end date (" + simTime.startDateTime.AddSeconds(simTime.ts * (simTime.nts - 1)).ToShortDateString() + " " + simTime.startDateTime.AddSeconds(simTime.ts * (simTime.nts - 1)).ToLongTimeString() + ") is outside track date interval (" + tAxisExt.StartDateTime.ToShortDateString() + " " + tAxisExt.StartDateTime.ToLongTimeString() + ") to (" + tAxisExt.StartDateTime.AddSeconds((dt1 * (ts1 - 1))).ToShortDateString() + " " + tAxisExt.StartDateTime.AddSeconds((dt1 * (ts1 - 1))).ToLongTimeString() + ")";
+                file.Close();
                 return xyShipTime;
             }
 
@@ -1343,6 +1346,7 @@ namespace PassingVessel
                     {
                         xyShipTime.error = 1;
                         xyShipTime.errorStr = "Error in track interpolation.";
+                        file.Close();
                         return xyShipTime;
                     }
                     else if (tminus1 < 0)
@@ -1404,6 +1408,7 @@ namespace PassingVessel
                         // Error
                         xyShipTime.error = 1;
                         xyShipTime.errorStr = "Error in track interpolation.";
+                        file.Close();
                         return xyShipTime;
                     }
                 }
@@ -1423,6 +1428,7 @@ namespace PassingVessel
             }
             xyShipTime.error = 0;
 
+            file.Close();
             return xyShipTime;
         }
 
@@ -1453,6 +1459,7 @@ namespace PassingVessel
                 double.TryParse(testInfos[1], styles, culture, out XYDataArr[i, 1]);
             }
 
+            inFile.Close();
             return XYDataArr;
         }
 
@@ -1494,6 +1501,7 @@ namespace PassingVessel
                 int.TryParse(testInfos[2], styles, culture, out tmesh2[i, 2]);
             }
 
+            inFile.Close();
             // Return the tn values
             return tmesh2;
         }
@@ -1784,9 +1792,8 @@ namespace PassingVessel
             for (i = 0; i < xLenCoA; i++)
             {
                 X1[i] = X[0, i];
-                // Math.Pow(1, -10) evaluates to 1, so a spacing is accepted as uniform when it is
-                // within 1 coordinate unit of D1.
-                if (i > 0 && Math.Abs((X[0, i] - X[0, i - 1]) - D1) > Math.Pow(1, -10)) // abs(X(1,n) - X(1,n-1) - D1) > eps
+                // A spacing is accepted as uniform when it is within 1e-10 of D1.
+                if (i > 0 && Math.Abs((X[0, i] - X[0, i - 1]) - D1) > Math.Pow(10, -10)) // abs(X(1,n) - X(1,n-1) - D1) > eps
                 {
                     // grid is not squared
                     return zi;
@@ -1798,7 +1805,7 @@ namespace PassingVessel
             for (t = 0; t < xLenRoA; t++)
             {
                 Y1[t] = Y[t, 0];
-                if (t > 0 && Math.Abs(Y[t, 0] - Y[t - 1, 0] - D2) > Math.Pow(1, -10))
+                if (t > 0 && Math.Abs(Y[t, 0] - Y[t - 1, 0] - D2) > Math.Pow(10, -10))
                 {
                     // grid is not squared
                     return zi;
@@ -3132,10 +3139,10 @@ namespace PassingVessel
                 // columns.
                 for (int ix = 0; ix < tnLen0; ix++)
                 {
-                    if (IN1[j] == meshFile.tn[ix, 0] |
-                        IN1[j] == meshFile.tn[ix, 1] |
-                        IN1[j] == meshFile.tn[ix, 2] |
-                        IN1[j] == meshFile.tn[ix, 3])
+                    if (IN1[j] + 1 == meshFile.tn[ix, 0] |
+                        IN1[j] + 1 == meshFile.tn[ix, 1] |
+                        IN1[j] + 1 == meshFile.tn[ix, 2] |
+                        IN1[j] + 1 == meshFile.tn[ix, 3])
                     {
                         notFixed.Add(ix);
                         tmpInd++;
@@ -3182,7 +3189,7 @@ namespace PassingVessel
             // Correct the elements at the waterline of the vessel
             for (int jj = 0; jj < distLstLen; jj++)
             {
-                elementIndex = distList[jj] + 1;
+                elementIndex = distList[jj];
 
                 try
                 {

@@ -21,11 +21,11 @@ namespace PassingVessel
             public int nfm;
         }
 
-        public static void Get_Submerged_Data(int no_nodes, double[] X, double[] Y, double[] Z, double draft, int[] symmetry, double[] scaling, double rho, double grav, double displacement, double[] Xm, double[] Ym, double[] Zm, int[,] facettem, int npm, int nfm)
+        public static bool Get_Submerged_Data(int no_nodes, double[] X, double[] Y, double[] Z, double draft, int[] symmetry, double[] scaling, double rho, double grav, ref double displacement, double[] Xm, double[] Ym, double[] Zm, int[,] facettem, ref int npm, ref int nfm)
         {
             try
             {
-                VesselDllAccess.Get_Submerged_Data(ref no_nodes, X, Y, Z, ref draft, symmetry, scaling, ref rho, ref grav, ref displacement, Xm, Ym, Zm, facettem, ref npm, ref nfm);
+                return VesselDllAccess.Get_Submerged_Data(ref no_nodes, X, Y, Z, ref draft, symmetry, scaling, ref rho, ref grav, ref displacement, Xm, Ym, Zm, facettem, ref npm, ref nfm);
             }
             catch (Exception e)
             {
@@ -33,6 +33,7 @@ namespace PassingVessel
                 Debug.WriteLine("Error in DLLWrapper Get_Submerged_Data: " + e.Message);
 
 #endif
+                return false;
             }
         }
     }

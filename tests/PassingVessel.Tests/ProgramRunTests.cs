@@ -110,6 +110,21 @@ namespace PassingVessel.Tests
             Assert.Equal(30 * 60, run.Read("pressure.dfsu", 3, 18).Length);
         }
 
+        [Fact]
+        public void ElementsListedInReverseOrderGetTheSamePressures()
+        {
+            var run = new ExampleRun();
+            string[] lines = File.ReadAllLines(run.PathOf("domain.mesh"));
+            int nodes = int.Parse(lines[0].Split(' ')[2]);
+            var elements = lines.Skip(nodes + 2).Reverse().Select((l, i) => (i + 1) + l.Substring(l.IndexOf(' ')));
+            File.WriteAllLines(run.PathOf("domain.mesh"), lines.Take(nodes + 2).Concat(elements));
+            Assert.Contains("Normal run completion", run.Run());
+            for (int step = 0; step < 19; step++)
+            {
+                Assert.Equal(example.Run.Read("pressure.dfsu", 3, step), run.Read("pressure.dfsu", 3, step).Reverse());
+            }
+        }
+
         private static void AssertAbnormalEnd(string log, string message)
         {
             Assert.Contains(message, log);

@@ -36,6 +36,26 @@ namespace PassingVessel.Tests
             Assert.Equal(80, toolbox.VesselDisplacement(Box(), 6, new[] { -1, -1 }, body), 9);
         }
 
+        [Fact]
+        public void VesselWrapperHandsBackTheSubmergedVolumeAndCounts()
+        {
+            double[,] box = Box();
+            double[] x = new double[24], y = new double[24], z = new double[24];
+            for (int i = 0; i < 24; i++)
+            {
+                x[i] = box[i, 0];
+                y[i] = box[i, 1];
+                z[i] = box[i, 2];
+            }
+            double displacement = 0;
+            int points = 0, panels = 0;
+            Assert.True(VesselDllWrapper.Get_Submerged_Data(24, x, y, z, 0, new[] { 0, 0 }, new double[] { 1, 1, 1 }, 1025, 9.81,
+                ref displacement, new double[48], new double[48], new double[48], new int[4, 12], ref points, ref panels));
+            Assert.Equal(80, displacement, 9);
+            Assert.Equal(20, points);
+            Assert.Equal(5, panels);
+        }
+
         private void Plane(double[] x, double[] y, out double[,] X, out double[,] Y, out double[,] Z)
         {
             MeshGrid2D grid = toolbox.MeshGridCalc2D(x, y);

@@ -1628,7 +1628,7 @@ namespace PassingVessel
                 logFile.WriteLine("--------------- Run Statistics ------------------------------");
                 logFile.WriteLine(" Total number timesteps. : " + PFOptions.simulationTime.nts);
                 logFile.WriteLine(" Elapsed time :            " + (compTime) + "[s]");
-                logFile.WriteLine(" Sec/Timesteps :           " + ((double)compTime / (double)PFOptions.simulationTime.nts));
+                logFile.WriteLine(" Sec/Timesteps :           " + ((double)compTime / PFOptions.simulationTime.nts));
                 logFile.WriteLine("-------------------------------------------------------------");
                 logFile.WriteLine("");
                 logFile.WriteLine("");

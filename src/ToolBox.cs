@@ -94,15 +94,15 @@ namespace PassingVessel
 
             for (int o = 0; o < grdObj2.nPanels * 4; o++)
             {
-                arrYCorr[o] = Convert.ToDouble(grdObj2.SS[o, 1]);
+                arrYCorr[o] = grdObj2.SS[o, 1];
             }
 
             double Ycorr = arrYCorr.Min();
 
             for (int h = 0; h < grdObj2.nPanels * 4; h++)
             {
-                arrX[h] = Convert.ToDouble(grdObj2.SS[h, 0]);
-                arrY[h] = Convert.ToDouble(grdObj2.SS[h, 1] - Ycorr);
+                arrX[h] = grdObj2.SS[h, 0];
+                arrY[h] = grdObj2.SS[h, 1] - Ycorr;
             }
 
             // Convert.ToInt16 throws OverflowException above 32,767 points per axis.
@@ -1374,11 +1374,11 @@ namespace PassingVessel
                     //Get the data at the specified index and check it's of the correct data type
                     batchData = (IDfsItemData<double>)file.ReadItemTimeStep(trajData.items[0], index2 - 1);
 
-                    x1 = (double)batchData.Data[0];
+                    x1 = batchData.Data[0];
 
                     batchData = (IDfsItemData<double>)file.ReadItemTimeStep(trajData.items[1], index2 - 1);
 
-                    y1 = (double)batchData.Data[0];
+                    y1 = batchData.Data[0];
 
                     // A step that falls exactly on the final record has no following record. It
                     // then takes that record's position, but only if it equals the run end.
@@ -1388,11 +1388,11 @@ namespace PassingVessel
 
                         batchData = (IDfsItemData<double>)file.ReadItemTimeStep(trajData.items[0], index2);
 
-                        x2 = (double)batchData.Data[0];
+                        x2 = batchData.Data[0];
 
                         batchData = (IDfsItemData<double>)file.ReadItemTimeStep(trajData.items[1], index2);
 
-                        y2 = (double)batchData.Data[0];
+                        y2 = batchData.Data[0];
 
                         tminus1 = (tminus - t1) / dt1;
                         newRunXY_ts[tt, 0] = x1 * (1 - tminus1) + x2 * tminus1;
@@ -2140,9 +2140,7 @@ namespace PassingVessel
         {
             Sort_b_idx sort = new Sort_b_idx();
             
-            List<double> myArr = (from object o in a
-                                          where o is double
-                                          select (double)o).ToList();
+            List<double> myArr = a.ToList();
 
             List<KeyValuePair<double, int>> sortedArr = myArr.Select((x, i) => new KeyValuePair<double, int>(x, i)).OrderBy(x => x.Key).ToList<KeyValuePair<double, int>>();
             

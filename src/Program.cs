@@ -341,11 +341,9 @@ namespace PassingVessel
 
             ToolBox toolbox = new ToolBox();
 
-            GrdFile GRD = new GrdFile();
-
             Console.WriteLine("Calculating Vessel Data");
 
-            GRD = toolbox.ReadGridFile(PFOptions.vessel.gridFile);
+            GrdFile GRD = toolbox.ReadGridFile(PFOptions.vessel.gridFile);
 
             double rho;
             if (PFOptions.physicalData.densityType == 1)
@@ -507,9 +505,7 @@ namespace PassingVessel
 
             Console.WriteLine("Calculating Mesh Data");
 
-            MeshFile meshFile = new MeshFile();
-
-            meshFile = toolbox.MzReadMesh(PFOptions.domain.mesh);
+            MeshFile meshFile = toolbox.MzReadMesh(PFOptions.domain.mesh);
             if (meshFile.error == 1)
             {
                 logFile.WriteLine("");
@@ -522,21 +518,15 @@ namespace PassingVessel
                 Environment.Exit(0);
             }
 
-            ElementCoordinates elmtCenterCoords = new ElementCoordinates();
-
-            elmtCenterCoords = toolbox.MzCalcElmtCenterCoords(meshFile.tn, meshFile.Xn, meshFile.Yn, meshFile.Zn);
+            ElementCoordinates elmtCenterCoords = toolbox.MzCalcElmtCenterCoords(meshFile.tn, meshFile.Xn, meshFile.Yn, meshFile.Zn);
 
             int tnLen0 = meshFile.tn.GetLength(0);
 
-            double[] cellAreaA = new double[tnLen0];
-
-            cellAreaA = toolbox.MzCalcElmtArea(meshFile.tn, meshFile.Xn, meshFile.Yn);
+            double[] cellAreaA = toolbox.MzCalcElmtArea(meshFile.tn, meshFile.Xn, meshFile.Yn);
 
             Console.WriteLine("Calculating Track Data");
 
-            XYShipTime xyTimeData = new XYShipTime();
-
-            xyTimeData = toolbox.ReadXYShipTimeData(PFOptions.simulationTime, PFOptions.vesselTrajectoryData, meshFile.WKTString);
+            XYShipTime xyTimeData = toolbox.ReadXYShipTimeData(PFOptions.simulationTime, PFOptions.vesselTrajectoryData, meshFile.WKTString);
 
             if (xyTimeData.error > 0)
             {
@@ -633,11 +623,8 @@ namespace PassingVessel
             // The local grid pads the hull by 10 cells on each side in x, and in y runs from −dyy
             // to 30·dyy beyond the hull. For example, a 200 m hull with dxx = 2 gives ceil((200 +
             // 40) / 2 + 1) = 121 points. Convert.ToInt16 throws if the count exceeds 32767.
-            double[] shipX = new double[(int)Convert.ToInt16(Math.Ceiling((xVessel.Max() - xVessel.Min() + PFOptions.computationalSettings.dxx * 20) / PFOptions.computationalSettings.dxx + 1))];
-            double[] shipY = new double[(int)Convert.ToInt16(Math.Ceiling((yRel.Max() - yRel.Min() + PFOptions.computationalSettings.dyy * 31) / PFOptions.computationalSettings.dyy + 1))];
-
-            shipX = toolbox.Linspace(-PFOptions.computationalSettings.dxx * 10 + xVessel.Min(), xVessel.Max() + PFOptions.computationalSettings.dxx * 10, Convert.ToInt16(Math.Ceiling((xVessel.Max() - xVessel.Min() + PFOptions.computationalSettings.dxx * 20) / PFOptions.computationalSettings.dxx + 1)));
-            shipY = toolbox.Linspace(-PFOptions.computationalSettings.dyy, yRel.Max() - yRel.Min() + PFOptions.computationalSettings.dyy * 30, Convert.ToInt16(Math.Ceiling((yRel.Max() - yRel.Min() + PFOptions.computationalSettings.dyy * 31) / PFOptions.computationalSettings.dyy + 1)));
+            double[] shipX = toolbox.Linspace(-PFOptions.computationalSettings.dxx * 10 + xVessel.Min(), xVessel.Max() + PFOptions.computationalSettings.dxx * 10, Convert.ToInt16(Math.Ceiling((xVessel.Max() - xVessel.Min() + PFOptions.computationalSettings.dxx * 20) / PFOptions.computationalSettings.dxx + 1)));
+            double[] shipY = toolbox.Linspace(-PFOptions.computationalSettings.dyy, yRel.Max() - yRel.Min() + PFOptions.computationalSettings.dyy * 30, Convert.ToInt16(Math.Ceiling((yRel.Max() - yRel.Min() + PFOptions.computationalSettings.dyy * 31) / PFOptions.computationalSettings.dyy + 1)));
             double[,] SHIPX = toolbox.MeshGridCalc2D(shipX, shipY).X;
             double[,] SHIPY = toolbox.MeshGridCalc2D(shipX, shipY).Y;
 
@@ -1369,8 +1356,6 @@ namespace PassingVessel
                 meshFileNewSS.Close();
             }
 
-            int localCount = outCount;
-
             logFile.Flush();
 
 
@@ -1383,8 +1368,6 @@ namespace PassingVessel
 
                     stopWatch2.Start();
 
-                    int i1 = 0;
-                    int i3 = i2;
                     ParallelOptions options = new ParallelOptions
                     {
                         MaxDegreeOfParallelism = outCount
@@ -1398,7 +1381,7 @@ namespace PassingVessel
                     // A batch of outCount consecutive steps is computed in parallel into outData.
                     // The results are then written one at a time in step order below, because dfs
                     // time steps must be appended in sequence.
-                    Parallel.For(i1, i3, options, prllRun);
+                    Parallel.For(0, i2, options, prllRun);
 
                     for (int i = 0; i < i2; i++)
                     {
@@ -1507,7 +1490,7 @@ namespace PassingVessel
                     elapsedTime = ts.TotalSeconds;
                     // The time remaining is a linear estimate: seconds per step so far multiplied
                     // by the total number of steps, minus the time already elapsed.
-                    double totalTime = (elapsedTime / (t + localCount)) * timesteps;
+                    double totalTime = (elapsedTime / (t + outCount)) * timesteps;
                     double timeLeft = totalTime - elapsedTime;
                     TimeSpan ts2 = TimeSpan.FromSeconds(timeLeft);
                     string timeRemaining = ts2.Hours.ToString() + "Hrs " + ts2.Minutes.ToString() + "Mins " + ts2.Seconds.ToString() + "Sec";
@@ -1521,8 +1504,6 @@ namespace PassingVessel
 
                     stopWatch2.Start();
 
-                    int i1 = 0;
-                    int i3 = i2;
                     ParallelOptions options = new ParallelOptions
                     {
                         MaxDegreeOfParallelism = outCount
@@ -1533,7 +1514,7 @@ namespace PassingVessel
                         outData[j] = toolbox.CalcPressureData(t + j, timesteps, alphaShip, shipVecX, shipVecY, shipVecLen, Ship_X, Ship_Y, shipFull, shipVec, xc, yc, xcLen, xy, elmtCenterCoords, elmntCntrLen, meshFile, tnLen0, sLinePx, sLinePy, sLinePxLen, rho, PFOptions, cellAreaA);
                     };
 
-                    Parallel.For(i1, i3, options, prllRun);
+                    Parallel.For(0, i2, options, prllRun);
 
                     for (int i = 0; i < i2; i++)
                     {
@@ -1591,7 +1572,7 @@ namespace PassingVessel
                     fileAbsolute.Flush();
                     ts = stopWatch2.Elapsed;
                     elapsedTime = ts.TotalSeconds;
-                    double totalTime = (elapsedTime / (t + localCount)) * timesteps;
+                    double totalTime = (elapsedTime / (t + outCount)) * timesteps;
                     double timeLeft = totalTime - elapsedTime;
                     // This prevents a negative estimate on the last batch, where the extrapolation
                     // can overshoot.

@@ -84,8 +84,7 @@ namespace PassingVessel
         public MeshGrid2D CalculateXY(double dxx, double dyy, string vesselHull)
         {
             // To access nPanels
-            GrdFile grdObj2 = new GrdFile();
-            grdObj2 = ReadGridFile(vesselHull);
+            GrdFile grdObj2 = ReadGridFile(vesselHull);
 
             // Put min(Y) into Ycorr
             double[] arrY = new double[grdObj2.nPanels * 4];
@@ -106,11 +105,8 @@ namespace PassingVessel
             }
 
             // Convert.ToInt16 throws OverflowException above 32,767 points per axis.
-            double[] x = new double[Convert.ToInt16(Math.Ceiling((arrayMax(arrX) - arrayMin(arrX) + dxx * 20) / dxx + 1.0))];
-            double[] y = new double[Convert.ToInt16(Math.Ceiling((arrayMax(arrY) - arrayMin(arrY) + dyy * 31) / dyy + 1.0))];
-
-            x = Linspace(-dxx * 10 + arrayMin(arrX), arrayMax(arrX) + dxx * 10, Convert.ToInt16(Math.Ceiling((arrayMax(arrX) - arrayMin(arrX) + dxx * 20) / dxx + 1.0)));
-            y = Linspace(-dyy, arrayMax(arrY) - arrayMin(arrY) + dyy * 30, Convert.ToInt16(Math.Ceiling((arrayMax(arrY) - arrayMin(arrY) + dyy * 31) / dyy + 1.0)));
+            double[] x = Linspace(-dxx * 10 + arrayMin(arrX), arrayMax(arrX) + dxx * 10, Convert.ToInt16(Math.Ceiling((arrayMax(arrX) - arrayMin(arrX) + dxx * 20) / dxx + 1.0)));
+            double[] y = Linspace(-dyy, arrayMax(arrY) - arrayMin(arrY) + dyy * 30, Convert.ToInt16(Math.Ceiling((arrayMax(arrY) - arrayMin(arrY) + dyy * 31) / dyy + 1.0)));
 
             return MeshGridCalc2D(x, y);
         }
@@ -613,8 +609,6 @@ namespace PassingVessel
 
             // The StreamReader object
             StreamReader inFile = new StreamReader(fileName);
-            //The list with the readin values
-            List<double> testLines = new List<double>();
             string line = "";
             int noNodes = -1;
 
@@ -736,9 +730,7 @@ namespace PassingVessel
             int[] stat = new int[xLen];
             int[] test = new int[xLen];
 
-            double TestTol = Math.Pow(10, -15), huge = Math.Pow(10, 150), tol = Math.Pow(10, 5);
-
-            double[] x2, y2= new double[xLen], xTest, yTest;
+            double[] x2, y2, xTest, yTest;
             int Ntmp;
             int[] sTemp, tmpTest;
 
@@ -1315,9 +1307,6 @@ namespace PassingVessel
             double t2 = 0;
             double tminus1 = 0;
 
-            double iMaxAlpha = trajData.maxAplha;
-            double iMaxAlphaM10Prct = trajData.maxAplha + (0.1 * trajData.maxAplha);
-
             Cartography cart1;
             Cartography cart2;
             if (!MapProjection.AreIdentical(trajData.proj, meshProj))
@@ -1438,8 +1427,6 @@ namespace PassingVessel
         /// </summary>
         public double[,] ReadXYData(string XYData)
         {
-            XYShipTime xyShipTime = new XYShipTime();
-
             // The StreamReader object
             StreamReader inFile = new StreamReader(XYData);
             NumberStyles styles = NumberStyles.Any;

@@ -1,13 +1,3 @@
-using DHI.PFS;
-using DHI.Generic.MikeZero; 
-using DHI.Generic.MikeZero.DFS;
-using DHI.Generic.MikeZero.EUM;
-using DHI.Projections;
-using MathNet.Numerics;
-using MathNet.Numerics.LinearAlgebra.Double;
-using MathNet.Numerics.LinearAlgebra;
-using System.Security.Cryptography.X509Certificates;
-using System.Runtime.InteropServices.WindowsRuntime;
 namespace PassingVessel
 {
     /// <summary>

@@ -4,13 +4,9 @@ using System.Linq;
 using System.IO;
 using System.Windows.Forms;
 using System.Globalization;
-using DHI.PFS;
-using DHI.Generic.MikeZero;
 using DHI.Generic.MikeZero.DFS;
-using DHI.Generic.MikeZero.DFS.dfs123;
 using System.Text.RegularExpressions;
 
-using MathNet.Numerics;
 using DHI.Projections;
 using MathNet.Numerics.LinearAlgebra;
 

@@ -365,12 +365,12 @@ namespace PassingVessel
 
             // The grid stores four corner points per panel, so the flat coordinate arrays hold
             // four entries for each panel.
-            int nPanels = GRD.nPanels * 4;
+            int nPoints = GRD.nPanels * 4;
 
-            double[] vXt = new double[nPanels];
-            double[] vYt = new double[nPanels];
-            double[] vZt = new double[nPanels];
-            for (int ip = 0; ip < nPanels; ip++)
+            double[] vXt = new double[nPoints];
+            double[] vYt = new double[nPoints];
+            double[] vZt = new double[nPoints];
+            for (int ip = 0; ip < nPoints; ip++)
             {
                 vXt[ip] = GRD.SS[ip, 0];
                 vYt[ip] = GRD.SS[ip, 1];
@@ -383,16 +383,16 @@ namespace PassingVessel
 
             double displacement = 0.0;
             // These buffers are sized for twice the point count, to leave room for the submerged
-            // and mirrored panels that Get_Submerged_Data may return. nPanels2 and nPanels3 come
-            // back as the number of points and panels actually used.
-            double[] vXts = new double[2 * nPanels];
-            double[] vYts = new double[2 * nPanels];
-            double[] vZts = new double[2 * nPanels];
+            // and mirrored panels that Get_Submerged_Data may return. nSubmergedPoints and
+            // nSubmergedPanels come back as the number of points and panels actually used.
+            double[] vXts = new double[2 * nPoints];
+            double[] vYts = new double[2 * nPoints];
+            double[] vZts = new double[2 * nPoints];
             int[,] vvGts = new int[4, 2 * GRD.nPanels];
-            int nPanels2 = 0;
-            int nPanels3 = 0;
+            int nSubmergedPoints = 0;
+            int nSubmergedPanels = 0;
 
-            VesselDllAccess.Get_Submerged_Data(ref nPanels,
+            VesselDllAccess.Get_Submerged_Data(ref nPoints,
                                                vXt,
                                                vYt,
                                                vZt,
@@ -406,47 +406,48 @@ namespace PassingVessel
                                                vYts,
                                                vZts,
                                                vvGts,
-                                               ref nPanels2,
-                                               ref nPanels3);
+                                               ref nSubmergedPoints,
+                                               ref nSubmergedPanels);
 
             GrdFile GRDs = new GrdFile();
 
             GRDs.fileHeader = GRD.fileHeader;
             GRDs.g = GRD.g;
-            GRDs.nPanels = nPanels3;
-            GRDs.SS = new double[nPanels2, 3];
+            GRDs.nPanels = nSubmergedPanels;
+            GRDs.SS = new double[nSubmergedPoints, 3];
 
-            int maxNum = 0;
+            int pointIndex = 0;
 
             double xMax = -1e10, xMin = 1e10;
             double yMax = -1e10, yMin = 1e10;
 
-            // The submerged points are laid out as four blocks, one per corner, each nPanels3
-            // long. maxNum walks them contiguously while the x/y bounding box is collected.
+            // The submerged points are laid out as four blocks, one per corner, each
+            // nSubmergedPanels long. pointIndex walks them contiguously while the x/y bounding box
+            // is collected.
             for (int j = 0; j < 4; j++)
             {
-                for (int i = 0; i < nPanels3; i++)
+                for (int i = 0; i < nSubmergedPanels; i++)
                 {
-                    if (vXts[maxNum] > xMax)
+                    if (vXts[pointIndex] > xMax)
                     {
-                        xMax = vXts[maxNum];
+                        xMax = vXts[pointIndex];
                     }
-                    if (vXts[maxNum] < xMin)
+                    if (vXts[pointIndex] < xMin)
                     {
-                        xMin = vXts[maxNum];
+                        xMin = vXts[pointIndex];
                     }
-                    if (vYts[maxNum] > yMax)
+                    if (vYts[pointIndex] > yMax)
                     {
-                        yMax = vYts[maxNum];
+                        yMax = vYts[pointIndex];
                     }
-                    if (vYts[maxNum] < yMin)
+                    if (vYts[pointIndex] < yMin)
                     {
-                        yMin = vYts[maxNum];
+                        yMin = vYts[pointIndex];
                     }
-                    GRDs.SS[maxNum, 0] = vXts[maxNum];
-                    GRDs.SS[maxNum, 1] = vYts[maxNum];
-                    GRDs.SS[maxNum, 2] = vZts[maxNum];
-                    maxNum++;
+                    GRDs.SS[pointIndex, 0] = vXts[pointIndex];
+                    GRDs.SS[pointIndex, 1] = vYts[pointIndex];
+                    GRDs.SS[pointIndex, 2] = vZts[pointIndex];
+                    pointIndex++;
                 }
             }
 
@@ -456,13 +457,13 @@ namespace PassingVessel
             double xData = (xMax + xMin) / 2.0;
             if (xData != 0.0)
             {
-                maxNum = 0;
+                pointIndex = 0;
                 for (int j = 0; j < 4; j++)
                 {
-                    for (int i = 0; i < nPanels3; i++)
+                    for (int i = 0; i < nSubmergedPanels; i++)
                     {
-                        GRDs.SS[maxNum, 0] = GRDs.SS[maxNum, 0] - xData;
-                        maxNum++;
+                        GRDs.SS[pointIndex, 0] = GRDs.SS[pointIndex, 0] - xData;
+                        pointIndex++;
                     }
                 }
             }
@@ -1131,7 +1132,7 @@ namespace PassingVessel
             string runTime = "";
             for (int k = 0; k < vGclcLen; k++)
             {
-                int fullTemp = vGclcArr[k];
+                int elementIndex = vGclcArr[k];
                 try
                 {
                     for (int i = 0; i < 4; i++)
@@ -1139,8 +1140,8 @@ namespace PassingVessel
                         // Node numbers in tn are 1-based, hence the −1. An element with fewer than
                         // 4 nodes throws here, and the run stops with the triangular-region
                         // message.
-                        X[i] = meshFile.Xn[meshFile.tn[fullTemp, i] - 1];
-                        Y[i] = meshFile.Yn[meshFile.tn[fullTemp, i] - 1];
+                        X[i] = meshFile.Xn[meshFile.tn[elementIndex, i] - 1];
+                        Y[i] = meshFile.Yn[meshFile.tn[elementIndex, i] - 1];
                     }
                 }
                 catch (System.IndexOutOfRangeException)
@@ -1200,14 +1201,14 @@ namespace PassingVessel
                     area1 = ind3Len * PFOptions.computationalSettings.dxx * PFOptions.computationalSettings.dyy;
                 }
 
-                double area2 = cellAreaA[fullTemp];
+                double area2 = cellAreaA[elementIndex];
                 if (ind3Len == 0)
                 {
-                    shipV2s[fullTemp] = 0;
+                    shipV2s[elementIndex] = 0;
                 }
                 else if (area1 < area2 * .8)
                 {
-                    shipV2s[fullTemp] = ((shipV2Fs.Average() * area1) / area2);
+                    shipV2s[elementIndex] = ((shipV2Fs.Average() * area1) / area2);
                 }
             }
 

@@ -533,16 +533,16 @@ namespace PassingVessel
             double[] elmtArea = new double[tn.GetLength(0)];
 
             // Boolean so that it is only checked once at the beginning if it is triangular or quadrilateral
-            bool triOrNot;
+            bool hasFourthNode;
 
             // Check if triangular or quadrilateral elements
             if (tn.GetLength(1) == 3)
             {
-                triOrNot = false;
+                hasFourthNode = false;
             }
             else
             {
-                triOrNot = true;
+                hasFourthNode = true;
             }
 
             // Create cp, cq and cr arrays
@@ -558,7 +558,7 @@ namespace PassingVessel
                 cq[i, 0] = X[tn[i, 2] - 1] - X[tn[i, 0] - 1];
                 cq[i, 1] = Y[tn[i, 2] - 1] - Y[tn[i, 0] - 1];
 
-                if (triOrNot)
+                if (hasFourthNode)
                 {
                     if (tn[i, 3] > 0)
                     {
@@ -578,7 +578,7 @@ namespace PassingVessel
             {
                 elmtArea[j] = 0.5 * (cp[j, 0] * cq[j, 1] - cp[j, 1] * cq[j, 0]);
 
-                if (triOrNot && tn[j, 3] > 0)
+                if (hasFourthNode && tn[j, 3] > 0)
                 {
                     elmtArea[j] = elmtArea[j] + 0.5 * (cq[j, 0] * cr[j, 1] - cq[j, 1] * cr[j, 0]);
                 }
@@ -3047,31 +3047,30 @@ namespace PassingVessel
             PressureData outDataErrorReturn = new PressureData();
 
             // Variables
-            List<int> notFixed = new List<int>();
-            var tmpInd = 0;
+            List<int> waterlineElements = new List<int>();
+            var hitCount = 0;
             double[] Ship_X_array_rot = new double[Ship_X_arrayLen];
             double[] Ship_Y_array_rot = new double[Ship_X_arrayLen];
             double[] xc_rot = new double[4];
             double[] yc_rot = new double[4];
             double[] sLinePx_rot = new double[sLinePxLen];
             double[] sLinePy_rot = new double[sLinePxLen];
-            double[] dummyArray = new double[elmntCntrLen];
+            double[] elementDepth = new double[elmntCntrLen];
             int elementIndex;
             int[] IN1;
             int[] pointsInElement;
-            List<int> twoLines;
-            double[] line1X = new double[4];
-            double[] line1Y = new double[4];
-            double[] twoLinesLenK, negDepths;
+            List<int> submergedPoints;
+            double[] elementX = new double[4];
+            double[] elementY = new double[4];
+            double[] pointDepths, negDepths;
             double polyArea;
 
             float[] dAreaP = new float[elmntCntrLen];
 
             double[] dAreaP2;
-            int counterFourP;
-            int counterThreeP;
+            int submergedPointsLen;
+            int pointsInElementLen;
             double cellArea;
-            int twoLinesLen = sLinePx_rot.Length;
 
             // Calculate F and Y Values in a rotated frame
             for (int iA = 0; iA < Ship_X_arrayLen; iA++)
@@ -3089,9 +3088,9 @@ namespace PassingVessel
             // Element centres are tested against the four-point outline, not the full hull, so
             // triCenterInd is the list of elements treated as under the vessel.
             int[] triCenterInd = Find(InPolygon3_V2(elmtCenterCoords.X, elmtCenterCoords.Y, xc_rot, yc_rot));
-            int triCenterInd2 = triCenterInd.Length;
+            int triCenterIndLen = triCenterInd.Length;
             outData.fpIn = triCenterInd;
-            outData.fpInLen = triCenterInd2;
+            outData.fpInLen = triCenterIndLen;
 
             // Go through all of the values
             for (int i = 0; i < elmntCntrLen; i++)
@@ -3102,7 +3101,7 @@ namespace PassingVessel
                 dAreaP[i] = Convert.ToSingle(PFOptions.physicalData.ambPressure);
             }
 
-            for (int i = 0; i < twoLinesLen; i++)
+            for (int i = 0; i < sLinePxLen; i++)
             {
                 sLinePx_rot[i] = Math.Cos(alphaShip[t]) * sLinePx[i] - Math.Sin(alphaShip[t]) * sLinePy[i] + xy[t, 0];
                 sLinePy_rot[i] = Math.Sin(alphaShip[t]) * sLinePx[i] + Math.Cos(alphaShip[t]) * sLinePy[i] + xy[t, 1];
@@ -3115,7 +3114,7 @@ namespace PassingVessel
             for (int j = 0; j < IN1L; j++)
             {
                 // Each mesh node inside the waterline polygon collects the elements that reference
-                // it. tmpInd counts hits across all nodes, not per node, so the break fires on
+                // it. hitCount counts hits across all nodes, not per node, so the break fires on
                 // every fourth hit overall. The fourth tn column is read, so tn must have four
                 // columns.
                 for (int ix = 0; ix < tnLen0; ix++)
@@ -3125,10 +3124,10 @@ namespace PassingVessel
                         IN1[j] + 1 == meshFile.tn[ix, 2] |
                         IN1[j] + 1 == meshFile.tn[ix, 3])
                     {
-                        notFixed.Add(ix);
-                        tmpInd++;
+                        waterlineElements.Add(ix);
+                        hitCount++;
                         // only four adjacent elements one element if on boundary
-                        if (tmpInd % 4 == 0)
+                        if (hitCount % 4 == 0)
                         {
                             break;
                         }
@@ -3137,15 +3136,15 @@ namespace PassingVessel
             }
 
             // Remove duplicates from list
-            int[] distList = notFixed.Distinct().ToArray();
+            int[] distList = waterlineElements.Distinct().ToArray();
             int distLstLen = distList.Length;
 
             // Allocate new buffers
-            double[] Ship_X1 = new double[triCenterInd2];
-            double[] Ship_Y1 = new double[triCenterInd2];
+            double[] Ship_X1 = new double[triCenterIndLen];
+            double[] Ship_Y1 = new double[triCenterIndLen];
 
             // Go back in the rotation in order to interpolate at two dimensional field
-            for (int kk = 0; kk < triCenterInd2; kk++)
+            for (int kk = 0; kk < triCenterIndLen; kk++)
             {
                 Ship_X1[kk] = Math.Cos(-alphaShip[t]) * (elmtCenterCoords.X[triCenterInd[kk]] - xy[t, 0]) - Math.Sin(-alphaShip[t]) * (elmtCenterCoords.Y[triCenterInd[kk]] - xy[t, 1]);
                 Ship_Y1[kk] = Math.Sin(-alphaShip[t]) * (elmtCenterCoords.X[triCenterInd[kk]] - xy[t, 0]) + Math.Cos(-alphaShip[t]) * (elmtCenterCoords.Y[triCenterInd[kk]] - xy[t, 1]);
@@ -3157,11 +3156,11 @@ namespace PassingVessel
             dAreaP2 = BiLinearInterp(Ship_X, Ship_Y, shipFull, Ship_X1, Ship_Y1);
 
             /*
-            * Set ship at dummy array to P = rho*g*depth(here x) where x is interpolated at Mesh points
+            * Set elementDepth to the depth x interpolated at Mesh points, and P = rho*g*depth(here x)
             */
-            for (int kk = 0; kk < triCenterInd2; kk++)
+            for (int kk = 0; kk < triCenterIndLen; kk++)
             {
-                dummyArray[triCenterInd[kk]] = dAreaP2[kk];
+                elementDepth[triCenterInd[kk]] = dAreaP2[kk];
                 // Depth is negative below the waterline. With rho 1025, g 9.81 and depth -5,
                 // pressure rises by 50,276 Pa, which adds 502.8 to the stored value.
                 dAreaP[triCenterInd[kk]] = (float)((-rho * PFOptions.physicalData.grav * dAreaP2[kk] + PFOptions.physicalData.ambPressure * 100) / 100);
@@ -3176,8 +3175,8 @@ namespace PassingVessel
                 {
                     for (int ll = 0; ll < 4; ll++)
                     {
-                        line1X[ll] = meshFile.Xn[meshFile.tn[elementIndex, ll] - 1];
-                        line1Y[ll] = meshFile.Yn[meshFile.tn[elementIndex, ll] - 1];
+                        elementX[ll] = meshFile.Xn[meshFile.tn[elementIndex, ll] - 1];
+                        elementY[ll] = meshFile.Yn[meshFile.tn[elementIndex, ll] - 1];
                     }
                 }
                 catch (IndexOutOfRangeException)
@@ -3188,25 +3187,25 @@ namespace PassingVessel
                 }
 
                 // Vessel points inside the element
-                pointsInElement = Find(InPolygon3_V2(Ship_X_array_rot, Ship_Y_array_rot, line1X, line1Y));
-                counterThreeP = pointsInElement.Length;
-                twoLinesLenK = new double[counterThreeP];
-                twoLines = new List<int>();
+                pointsInElement = Find(InPolygon3_V2(Ship_X_array_rot, Ship_Y_array_rot, elementX, elementY));
+                pointsInElementLen = pointsInElement.Length;
+                pointDepths = new double[pointsInElementLen];
+                submergedPoints = new List<int>();
 
-                for (int li = 0; li < counterThreeP; li++)
+                for (int li = 0; li < pointsInElementLen; li++)
                 {
-                    twoLinesLenK[li] = shipFullVec[pointsInElement[li]];
-                    if (twoLinesLenK[li] < 0)
+                    pointDepths[li] = shipFullVec[pointsInElement[li]];
+                    if (pointDepths[li] < 0)
                     {
-                        twoLines.Add(li);
+                        submergedPoints.Add(li);
                     }
                 }
 
-                counterFourP = twoLines.Count;
-                negDepths = new double[counterFourP];
-                for (int li = 0; li < counterFourP; li++)
+                submergedPointsLen = submergedPoints.Count;
+                negDepths = new double[submergedPointsLen];
+                for (int li = 0; li < submergedPointsLen; li++)
                 {
-                    negDepths[li] = shipFullVec[pointsInElement[twoLines[li]]];
+                    negDepths[li] = shipFullVec[pointsInElement[submergedPoints[li]]];
                 }
 
                 /*
@@ -3216,11 +3215,11 @@ namespace PassingVessel
                 {
                     try
                     {
-                        PointD[] points = new PointD[counterFourP];
-                        for (int PApos = 0; PApos < counterFourP; PApos++)
+                        PointD[] points = new PointD[submergedPointsLen];
+                        for (int PApos = 0; PApos < submergedPointsLen; PApos++)
                         {
-                            points[PApos].X = Ship_X_array_rot[pointsInElement[twoLines[PApos]]];
-                            points[PApos].Y = Ship_Y_array_rot[pointsInElement[twoLines[PApos]]];
+                            points[PApos].X = Ship_X_array_rot[pointsInElement[submergedPoints[PApos]]];
+                            points[PApos].Y = Ship_Y_array_rot[pointsInElement[submergedPoints[PApos]]];
                         }
 
                         ConvHull convHull = ConvexHull(points);
@@ -3229,8 +3228,8 @@ namespace PassingVessel
 
                         for (int ptsPos = 0; ptsPos < convHull.nvert; ptsPos++)
                         {
-                            pts[ptsPos].X = Ship_X_array_rot[pointsInElement[twoLines[convHull.vertex[ptsPos]]]];
-                            pts[ptsPos].Y = Ship_Y_array_rot[pointsInElement[twoLines[convHull.vertex[ptsPos]]]];
+                            pts[ptsPos].X = Ship_X_array_rot[pointsInElement[submergedPoints[convHull.vertex[ptsPos]]]];
+                            pts[ptsPos].Y = Ship_Y_array_rot[pointsInElement[submergedPoints[convHull.vertex[ptsPos]]]];
                         }
 
                         polyArea = Math.Abs(PolygonArea(pts));
@@ -3238,7 +3237,7 @@ namespace PassingVessel
                     catch
                     {
                         // Estimate the area from the number of points and the grid cell size
-                        polyArea = counterFourP * PFOptions.computationalSettings.dxx * PFOptions.computationalSettings.dyy;
+                        polyArea = submergedPointsLen * PFOptions.computationalSettings.dxx * PFOptions.computationalSettings.dyy;
                     }
                 }
 
@@ -3247,22 +3246,22 @@ namespace PassingVessel
                 // An element with no submerged hull points keeps its pressure and has 0 recorded
                 // as its depth. An element covered by less than 80% gets the mean depth scaled by
                 // the covered fraction. With 80% or more covered, the interpolated value stays.
-                if (counterFourP == 0)
+                if (submergedPointsLen == 0)
                 {
-                    dummyArray[elementIndex] = 0;
+                    elementDepth[elementIndex] = 0;
                 }
                 else if (polyArea < cellArea * 0.8)
                 {
                     dAreaP[elementIndex] = (float)(-rho * PFOptions.physicalData.grav * System.Linq.Enumerable.Average(negDepths) * polyArea / cellArea + PFOptions.physicalData.ambPressure * 100) / 100;
-                    dummyArray[elementIndex] = System.Linq.Enumerable.Average(negDepths) * polyArea / cellArea;
+                    elementDepth[elementIndex] = System.Linq.Enumerable.Average(negDepths) * polyArea / cellArea;
                 }
 
             }
             // The rows follow triCenterInd, so gridArea[n] belongs to element triCenterInd[n],
             // which the displacement sum relies on.
-            int[,] tsNew = new int[triCenterInd2, 4];
+            int[,] tsNew = new int[triCenterIndLen, 4];
 
-            for (int ix = 0; ix < triCenterInd2; ix++)
+            for (int ix = 0; ix < triCenterIndLen; ix++)
             {
                 for (int ii = 0; ii < 4; ii++)
                 {
@@ -3280,9 +3279,9 @@ namespace PassingVessel
 
             // Displacement is the sum of depth times area over the elements under the vessel.
             // Depth is negative below the waterline, so this sum is negative.
-            for (int n = 0; n < triCenterInd2; n++)
+            for (int n = 0; n < triCenterIndLen; n++)
             {
-                displacement3 += dummyArray[triCenterInd[n]] * outData.gridArea[n];
+                displacement3 += elementDepth[triCenterInd[n]] * outData.gridArea[n];
             }
 
             outData.dData = dAreaP;

@@ -744,10 +744,10 @@ namespace PassingVessel
                 }
                 else if (i >= shipVarPX && i < shipVarPX + shipVarMX)
                 {
-                    shipSLine[i, 0] = shipVarM[shipVarP.GetLength(0) - rem1, 0] * (1 + PFOptions.computationalSettings.interpThreshhold);
-                    shipSLine[i, 1] = shipVarM[shipVarP.GetLength(0) - rem1, 1] * (1 + PFOptions.computationalSettings.interpThreshhold);
-                    shipSLine1[i, 0] = shipVarM[shipVarP.GetLength(0) - rem1, 0] * (1 - PFOptions.computationalSettings.interpThreshhold);
-                    shipSLine1[i, 1] = shipVarM[shipVarP.GetLength(0) - rem1, 1] * (1 - PFOptions.computationalSettings.interpThreshhold);
+                    shipSLine[i, 0] = shipVarM[shipVarMX - rem1, 0] * (1 + PFOptions.computationalSettings.interpThreshhold);
+                    shipSLine[i, 1] = shipVarM[shipVarMX - rem1, 1] * (1 + PFOptions.computationalSettings.interpThreshhold);
+                    shipSLine1[i, 0] = shipVarM[shipVarMX - rem1, 0] * (1 - PFOptions.computationalSettings.interpThreshhold);
+                    shipSLine1[i, 1] = shipVarM[shipVarMX - rem1, 1] * (1 - PFOptions.computationalSettings.interpThreshhold);
                     rem1++;
                 }
                 else

@@ -18,7 +18,7 @@ namespace PassingVessel
         /// </summary>
         public int error;
         /// <summary>
-        /// Text form of the error condition above; nothing shown here fills it, so it may be null.
+        /// Text form of the error condition above
         /// </summary>
         public string errorStr;
     }

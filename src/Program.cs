@@ -31,7 +31,7 @@ namespace PassingVessel
                 logFile.Close();
                 Environment.Exit(0);
             }
-            calcVesselPressureField5(PFOptions);
+            calcVesselPressureField(PFOptions);
         }
         static PressureFieldOptions ReadPFS(string pfsFileIn)
         {
@@ -329,7 +329,7 @@ namespace PassingVessel
             }
         }
 
-        static void calcVesselPressureField5(PressureFieldOptions PFOptions)
+        static void calcVesselPressureField(PressureFieldOptions PFOptions)
         {
             logFile.WriteLine("");
             logFile.WriteLine("");

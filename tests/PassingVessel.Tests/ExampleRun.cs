@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using DHI.Generic.MikeZero.DFS;
 
 namespace PassingVessel.Tests
@@ -59,10 +60,12 @@ namespace PassingVessel.Tests
             return File.ReadAllText(PathOf("setup.log"));
         }
 
-        public double[] Read(string name, int item, int step)
+        /// <summary>Reads one item of an output file once, as its values at each time step.</summary>
+        public double[][] Read(string name, int item)
         {
             IDfsFile file = DfsFileFactory.DfsGenericOpen(PathOf(name));
-            return ((IDfsItemData<double>)file.ReadItemTimeStep(item, step)).Data;
+            return Enumerable.Range(0, file.FileInfo.TimeAxis.NumberOfTimeSteps)
+                .Select(step => ((IDfsItemData<double>)file.ReadItemTimeStep(item, step)).Data).ToArray();
         }
 
         private static string FindRoot()

@@ -50,7 +50,7 @@ namespace PassingVessel.Tests
             var toolbox = new ToolBox();
             MeshFile mesh = toolbox.MzReadMesh(example.Run.PathOf("domain.mesh"));
             ElementCoordinates centres = toolbox.MzCalcElmtCenterCoords(mesh.tn, mesh.Xn, mesh.Yn, mesh.Zn);
-            double[] pressure = example.Run.Read("pressure.dfsu", 3, 0);
+            double[] pressure = example.Run.Read("pressure.dfsu", 3)[0];
             double hydrostatic = Ambient + Rho * Grav * LoggedNumber(example.Log, "New Draft:") / 100;
             int under = 0;
             for (int e = 0; e < pressure.Length; e++)
@@ -71,16 +71,18 @@ namespace PassingVessel.Tests
             // Track records every 30 s; the run has 19 steps of 10 s from the track's start.
             double[] trackX = { 500150, 500195, 500240, 500285, 500324, 500363, 500402, 500441 };
             double[] trackY = { 6200150, 6200150, 6200150, 6200150, 6200172.5, 6200195, 6200217.5, 6200240 };
+            double[][] logX = example.Run.Read("ship_log.dfs0", 1), logY = example.Run.Read("ship_log.dfs0", 2);
+            double[][] heading = example.Run.Read("ship_log.dfs0", 3);
             for (int step = 0; step < 19; step++)
             {
                 int record = step / 3;
                 double fraction = (step % 3) / 3.0;
-                Assert.Equal(trackX[record] + fraction * (trackX[record + 1] - trackX[record]), example.Run.Read("ship_log.dfs0", 1, step)[0], 1);
-                Assert.Equal(trackY[record] + fraction * (trackY[record + 1] - trackY[record]), example.Run.Read("ship_log.dfs0", 2, step)[0], 1);
+                Assert.Equal(trackX[record] + fraction * (trackX[record + 1] - trackX[record]), logX[step][0], 1);
+                Assert.Equal(trackY[record] + fraction * (trackY[record + 1] - trackY[record]), logY[step][0], 1);
             }
             // The smoothed heading (compass degrees) turns from east to the last leg's 60 degrees.
-            Assert.Equal(90, example.Run.Read("ship_log.dfs0", 3, 0)[0], 2);
-            Assert.Equal(60, example.Run.Read("ship_log.dfs0", 3, 18)[0], 1);
+            Assert.Equal(90, heading[0][0], 2);
+            Assert.Equal(60, heading[18][0], 1);
         }
 
         [Fact]
@@ -106,8 +108,8 @@ namespace PassingVessel.Tests
             run.Edit("setup.pfs", "include_max_pressure_difference = 1", "include_max_pressure_difference = 0");
             string log = run.Run();
             Assert.Contains("Normal run completion", log);
-            Assert.Equal(6200217.5, run.Read("ship_log.dfs0", 2, 18)[0], 1);
-            Assert.Equal(30 * 60, run.Read("pressure.dfsu", 3, 18).Length);
+            Assert.Equal(6200217.5, run.Read("ship_log.dfs0", 2)[18][0], 1);
+            Assert.Equal(30 * 60, run.Read("pressure.dfsu", 3)[18].Length);
         }
 
         [Fact]
@@ -119,9 +121,10 @@ namespace PassingVessel.Tests
             var elements = lines.Skip(nodes + 2).Reverse().Select((l, i) => (i + 1) + l.Substring(l.IndexOf(' ')));
             File.WriteAllLines(run.PathOf("domain.mesh"), lines.Take(nodes + 2).Concat(elements));
             Assert.Contains("Normal run completion", run.Run());
+            double[][] expected = example.Run.Read("pressure.dfsu", 3), reversed = run.Read("pressure.dfsu", 3);
             for (int step = 0; step < 19; step++)
             {
-                Assert.Equal(example.Run.Read("pressure.dfsu", 3, step), run.Read("pressure.dfsu", 3, step).Reverse());
+                Assert.Equal(expected[step], reversed[step].Reverse());
             }
         }
 
